@@ -1,0 +1,108 @@
+using System;
+using System.Data.SQLite;
+using System.Threading;
+
+namespace CampaignEditor.Jobs
+{
+    /// <summary>
+    /// Lets a thread queue a job and block until a worker has run it. Errors are carried back to
+    /// the waiting thread instead of the worker.
+    /// </summary>
+    public abstract class SyncJob : Job, ISyncJob
+    {
+        private readonly CancellationToken _cancellationToken;
+        protected IJob _innerJob;
+        private readonly ManualResetEventSlim _resetEvent;
+        protected Exception resultException;
+
+        public SyncJob(CancellationToken cancellationToken, string jobKey = null, JobPriority priority = JobPriority.Normal) : base(jobKey, priority)
+        {
+            _cancellationToken = cancellationToken;
+            _resetEvent = new ManualResetEventSlim();
+        }
+
+        public void Wait()
+        {
+            // Cancelling the token makes Wait throw OperationCanceledException even if the job
+            // never runs.
+            _resetEvent.Wait(_cancellationToken);
+            if(resultException!=null)
+            {
+                throw resultException;
+            }
+        }
+
+        public override JobResult Execute()
+        {
+            try
+            {
+                var result = _innerJob.Execute();
+                if (result?.Exception != null)
+                {
+                    throw result.Exception;
+                }
+                return null;
+            }
+            catch (Exception ex) when (ex is JobRetryException)
+            {
+                return null;
+            }
+            catch (Exception ex) when (ex is OperationCanceledException || (ex is SQLiteException sqliteEx && sqliteEx.ErrorCode == (int)SQLiteErrorCode.Interrupt) || ex is JobManagerCancelException)
+            {
+                // Waiters always see cancellation as OperationCanceledException, with the original
+                // exception as its inner one.
+                resultException = ex is OperationCanceledException ? ex : new OperationCanceledException(ex.Message, ex) ;
+                if (ex is JobManagerCancelException)
+                {
+                    // Only a manager cancel also goes to the worker loop; the other kinds just end
+                    // this job.
+                    throw;
+                }
+                return null;
+            }
+            catch (Exception ex)
+            {
+                resultException = ex;
+                return null;
+            }
+            finally
+            {
+                // Always released, so Wait never hangs once Execute has started.
+                _resetEvent.Set();
+            }
+        }
+    }
+
+    public class NoResultSyncJob : SyncJob
+    {
+        public NoResultSyncJob(Action jobAction, CancellationToken cancellationToken, string jobKey = null, JobPriority priority = JobPriority.Normal) : base(cancellationToken, jobKey, priority)
+        {
+            _innerJob = Job.Create(jobAction, r => { });
+        }
+    }
+
+    public class SyncJob<TResult> : SyncJob, ISyncJob<TResult>
+    {
+        private TResult _returnResult;
+        public SyncJob(Func<TResult> jobFunc, CancellationToken cancellationToken, string jobKey = null, JobPriority priority = JobPriority.Normal) : base(cancellationToken, jobKey, priority)
+        {
+            _returnResult = default(TResult);
+            _innerJob = Job.Create(jobFunc, ResultHandler);
+        }
+
+        public TResult Result
+        {
+            get
+            {
+                // Blocks until done and rethrows any stored failure before the value is read.
+                Wait();
+                return _returnResult;
+            }
+        }
+
+        private void ResultHandler(JobResult<TResult> result)
+        {
+            _returnResult = result.Result;
+        }
+    }
+}
