@@ -95,7 +95,7 @@ namespace CampaignEditor.Jobs
     {
         void Wait();
     }
-    public interface ISyncJob<TResult> : IJob
+    public interface ISyncJob<TResult> : ISyncJob
     {
         TResult Result { get; }
     }

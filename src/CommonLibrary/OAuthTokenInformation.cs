@@ -1,0 +1,9 @@
+namespace CommonLibrary
+{
+    /// <summary>
+    /// OAuthトークン情報
+    /// </summary>
+    public class OAuthTokenInformation
+    {
+    }
+}
