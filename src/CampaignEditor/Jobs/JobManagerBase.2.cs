@@ -278,6 +278,9 @@ namespace CampaignEditor.Jobs
         }
         public void Cancel()
         {
+            // A manager that has not started yet, such as a later step of a chain, is started so
+            // that it too is cancelled.
+            this.Start();
             this._managerCancellationTokenSource.Cancel();
             this._jobQueue?.CompleteAdding();
         }
