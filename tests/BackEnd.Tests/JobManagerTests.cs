@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Data.SQLite;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using CampaignEditor.Jobs;
@@ -36,6 +37,19 @@ namespace BackEnd.Tests
                 this._entered.Set();
                 this._release.Wait();
                 return false;
+            }
+
+            public override JobResult Execute()
+            {
+                return null;
+            }
+        }
+
+        private class FailingPreExecute : Job
+        {
+            public override bool PreExecute()
+            {
+                throw new InvalidOperationException("pre");
             }
 
             public override JobResult Execute()
@@ -115,6 +129,11 @@ namespace BackEnd.Tests
 
                 Assert.Equal(4, runs);
                 Assert.IsType<TimeoutException>(Assert.Single(error.InnerExceptions));
+
+                var syncRuns = 0;
+                Assert.Equal(3, manager.Execute(() => ++syncRuns < 3 ? throw new JobRetryException("retry") { RetryMaxCount = 3 } : syncRuns));
+                Assert.Throws<TimeoutException>(() => manager.Execute<int>(() => throw new JobRetryException("retry", new TimeoutException("inner")) { RetryMaxCount = 1 }));
+                manager.Wait();
             }
         }
 
@@ -129,6 +148,69 @@ namespace BackEnd.Tests
 
                 Assert.IsType<TimeoutException>(error.InnerException);
                 Assert.False(manager.Add(() => { }));
+            }
+        }
+
+        [Fact]
+        public void ManagerCancelReasonReachesWaitExitAndOnExit()
+        {
+            using (var manager = new JobManager(1))
+            {
+                manager.Add(() => { throw new JobManagerCancelException("stop", new TimeoutException("inner")); });
+                var gate = ProducerGate.Hold(manager);
+
+                var error = Record.Exception(() => manager.WaitExit());
+                gate.Release();
+
+                Assert.IsType<TimeoutException>(Assert.IsType<JobManagerCancelException>(error).InnerException);
+            }
+            var manager2 = new JobManager(1);
+            manager2.Add(() => { throw new JobManagerCancelException("stop", new TimeoutException("inner")); });
+            AggregateException reported = null;
+            var called = new ManualResetEventSlim();
+            manager2.OnExit(error =>
+            {
+                reported = error;
+                called.Set();
+            });
+
+            Assert.True(called.Wait(TimeSpan.FromSeconds(30)));
+            Assert.IsType<JobManagerCancelException>(Assert.Single(reported.InnerExceptions));
+        }
+
+        [Fact]
+        public void FailingPreExecuteIsReportedAndLaterJobsRun()
+        {
+            using (var manager = new JobManager(1))
+            using (var ran = new ManualResetEventSlim())
+            {
+                manager.Add(new FailingPreExecute());
+                manager.Add(() => ran.Set());
+
+                Assert.True(ran.Wait(TimeSpan.FromSeconds(30)));
+                var error = Assert.Throws<AggregateException>(() => manager.Wait());
+                Assert.Equal("pre", Assert.Single(error.InnerExceptions).Message);
+            }
+        }
+
+        [Fact]
+        public void JobAddedAsAnIdleWorkerLeavesStillRuns()
+        {
+            using (var manager = new JobManager(new JobManagerOption { WorkerCount = 1, WorkerStandByTimeoutMilliseconds = 1 }))
+            {
+                for (var i = 0; i < 1000; i++)
+                {
+                    using (var ran = new ManualResetEventSlim())
+                    {
+                        manager.Add(() => ran.Set());
+                        Assert.True(ran.Wait(TimeSpan.FromSeconds(30)));
+                    }
+                    // The next job arrives about when the idle worker's standby time runs out.
+                    var until = Stopwatch.GetTimestamp() + Stopwatch.Frequency * (5 + i % 10) / 10000;
+                    while (Stopwatch.GetTimestamp() < until)
+                    {
+                    }
+                }
             }
         }
 

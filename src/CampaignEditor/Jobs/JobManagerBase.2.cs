@@ -16,6 +16,7 @@ namespace CampaignEditor.Jobs
     {
         private readonly object _startLockObj = new object();
         private readonly object _waitLockObj = new object();
+        private readonly object _consumerLockObj = new object();
         private ConcurrentDictionary<string, IJob> _jobKeyList = new ConcurrentDictionary<string, IJob>();
         private BlockingCollection<IJob> _jobQueue = null;
         private BlockingCollection<IJob> _runningQueue = null;
@@ -170,7 +171,14 @@ namespace CampaignEditor.Jobs
             // The producer drains the remaining pending jobs and ends; waiting for it first
             // ensures every job has reached the running queue before consumers are awaited.
             this._jobQueue?.CompleteAdding();
-            this._producer?.Wait(this.CancellationToken);
+            try
+            {
+                this._producer?.Wait(this.CancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled manager's producer ends on its own; the cancel reason is thrown below.
+            }
             if (this._runningQueue != null)
             {
                 // 動作中ジョブ待つ
@@ -197,6 +205,11 @@ namespace CampaignEditor.Jobs
                 catch (AggregateException aggregateException)
                 {
                     callbackAction?.Invoke(aggregateException);
+                }
+                catch (Exception exception)
+                {
+                    // A manager cancel reason is not an AggregateException, so it is wrapped.
+                    callbackAction?.Invoke(new AggregateException(exception));
                 }
             });
         }
@@ -269,6 +282,9 @@ namespace CampaignEditor.Jobs
                 this._runningQueue = null;
                 this._producer?.Dispose();
                 this._producer = null;
+                // Disposing a linked source also removes its registration on the caller's token.
+                this._managerCancellationTokenSource?.Dispose();
+                this._managerCancellationTokenSource = null;
             }
         }
         ~JobManagerBase()
@@ -281,7 +297,7 @@ namespace CampaignEditor.Jobs
             // A manager that has not started yet, such as a later step of a chain, is started so
             // that it too is cancelled.
             this.Start();
-            this._managerCancellationTokenSource.Cancel();
+            this._managerCancellationTokenSource?.Cancel();
             this._jobQueue?.CompleteAdding();
         }
         private void AddJobKey(IJob job)
@@ -302,7 +318,18 @@ namespace CampaignEditor.Jobs
                     foreach (var workItem in this._jobQueue.GetConsumingEnumerable(this.CancellationToken))
                     {
                         // PreExecute
-                        if (workItem.PreExecute())
+                        bool runnable;
+                        try
+                        {
+                            runnable = workItem.PreExecute();
+                        }
+                        catch (Exception ex) when (!(ex is OperationCanceledException))
+                        {
+                            // The job is dropped as on false, and its error is collected for Wait.
+                            this._exceptions.Add(ex);
+                            continue;
+                        }
+                        if (runnable)
                         {
                             // Running Queue 作成
                             this.CheckRunningQueue();
@@ -342,10 +369,13 @@ namespace CampaignEditor.Jobs
         {
             // Tops workers up to WorkerCount, replacing consumers that ended after idling; a
             // negative difference starts none.
-            var needConsumerCount = this.option.WorkerCount - this._consumers.Count;
-            for (int i = 0; i < needConsumerCount; i++)
+            lock (this._consumerLockObj)
             {
-                this.CreateConsumer();
+                var needConsumerCount = this.option.WorkerCount - this._consumers.Count;
+                for (int i = 0; i < needConsumerCount; i++)
+                {
+                    this.CreateConsumer();
+                }
             }
         }
         private void CreateConsumer()
@@ -471,8 +501,17 @@ namespace CampaignEditor.Jobs
                     {
                         Task innerTask;
                         // Removal frees a slot that CheckConsumer counts; inside the task,
-                        // CurrentId equals task.Id.
-                        this._consumers.TryRemove(Task.CurrentId.Value, out innerTask);
+                        // CurrentId equals task.Id. A job added while this worker was timing out
+                        // found it still counted, so a worker is started for that job here.
+                        lock (this._consumerLockObj)
+                        {
+                            var jobWaiting = !this.CancellationToken.IsCancellationRequested && this._runningQueue.Count > 0;
+                            this._consumers.TryRemove(Task.CurrentId.Value, out innerTask);
+                            if (jobWaiting)
+                            {
+                                this.CheckConsumer();
+                            }
+                        }
                     }
                 }, TaskCreationOptions.DenyChildAttach);
             // Registered before Start so the removal in finally cannot run before this add.

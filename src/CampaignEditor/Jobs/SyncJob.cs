@@ -34,6 +34,7 @@ namespace CampaignEditor.Jobs
 
         public override JobResult Execute()
         {
+            var retrying = false;
             try
             {
                 var result = _innerJob.Execute();
@@ -43,8 +44,20 @@ namespace CampaignEditor.Jobs
                 }
                 return null;
             }
-            catch (Exception ex) when (ex is JobRetryException)
+            catch (JobRetryException ex)
             {
+                // Below the limit the worker runs this job again, so the waiter is not released
+                // yet. At the limit the waiter gets the underlying error, and the worker sees the
+                // request only when it is to cancel the manager.
+                retrying = this.RetryCount < ex.RetryMaxCount;
+                if (!retrying)
+                {
+                    resultException = ex.InnerException ?? ex;
+                }
+                if (retrying || ex.ThrowJobManagerCancelExceptionIfRetryMax)
+                {
+                    throw;
+                }
                 return null;
             }
             catch (Exception ex) when (ex is OperationCanceledException || (ex is SQLiteException sqliteEx && sqliteEx.ErrorCode == (int)SQLiteErrorCode.Interrupt) || ex is JobManagerCancelException)
@@ -54,8 +67,8 @@ namespace CampaignEditor.Jobs
                 resultException = ex is OperationCanceledException ? ex : new OperationCanceledException(ex.Message, ex) ;
                 if (ex is JobManagerCancelException)
                 {
-                    // Only a manager cancel also goes to the worker loop; the other kinds just end
-                    // this job.
+                    // A manager cancel also goes to the worker loop, as a retry request does; the
+                    // other kinds just end this job.
                     throw;
                 }
                 return null;
@@ -67,8 +80,11 @@ namespace CampaignEditor.Jobs
             }
             finally
             {
-                // Always released, so Wait never hangs once Execute has started.
-                _resetEvent.Set();
+                // Released by the last attempt, so Wait never hangs once that attempt has started.
+                if (!retrying)
+                {
+                    _resetEvent.Set();
+                }
             }
         }
     }
