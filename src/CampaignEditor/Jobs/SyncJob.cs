@@ -50,11 +50,12 @@ namespace CampaignEditor.Jobs
                 // yet. At the limit the waiter gets the underlying error, and the worker sees the
                 // request only when it is to cancel the manager.
                 retrying = this.RetryCount < ex.RetryMaxCount;
-                if (!retrying)
+                if (retrying)
                 {
-                    resultException = ex.InnerException ?? ex;
+                    throw;
                 }
-                if (retrying || ex.ThrowJobManagerCancelExceptionIfRetryMax)
+                resultException = ex.InnerException ?? ex;
+                if (ex.ThrowJobManagerCancelExceptionIfRetryMax)
                 {
                     throw;
                 }
