@@ -31,11 +31,11 @@ namespace CampaignEditor.Jobs
         {
             // Double-checked start: the unlocked read skips the lock on every Add once started,
             // and the second check inside the lock stops two threads from both creating queues.
-            if (this._isStarted != false)
+            if (this._isStarted)
                 return;
             lock (this._startLockObj)
             {
-                if (this._isStarted != false)
+                if (this._isStarted)
                     return;
                 // A linked source lets the caller's token from the option cancel the manager,
                 // while Cancel here never cancels the caller's token.
