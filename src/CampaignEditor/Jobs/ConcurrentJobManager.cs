@@ -55,7 +55,7 @@ namespace CampaignEditor.Jobs
             // Managers added later for deeper chains use this option, falling back to the first
             // supplied option.
             _defaultOption = defaultOption ?? options?.FirstOrDefault();
-            for (var i = 1;i < options?.ToArray().Length;i++)
+            for (var i = 1;i < options?.Length;i++)
             {
                 var mgr = new TJobManager();
                 mgr.Init(options[i]);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -432,7 +433,7 @@ namespace CampaignEditor.Jobs
                                             this._exceptions.Add(result.Exception);
                                         }
                                     }
-                                    catch (Exception ex) when (ex is OperationCanceledException || (ex is System.Data.SQLite.SQLiteException && ((System.Data.SQLite.SQLiteException)ex).ErrorCode == (int)System.Data.SQLite.SQLiteErrorCode.Interrupt))
+                                    catch (Exception ex) when (ex is OperationCanceledException || (ex is SQLiteException sqliteEx && sqliteEx.ErrorCode == (int)SQLiteErrorCode.Interrupt))
                                     {
                                         // あえて無視
                                     }
